@@ -307,7 +307,7 @@ public class VoiceChatService : IDisposable
 
         private void StartCapture()
         {
-            encoder = OpusEncoder.Create(SampleRate, 1, OpusApplication.OPUS_APPLICATION_VOIP);
+            encoder = new OpusEncoder(SampleRate, 1, OpusApplication.OPUS_APPLICATION_VOIP);
             encoder.Bitrate = Bitrate;
             encoder.Complexity = 8;
             encoder.UseVBR = true;
@@ -440,12 +440,11 @@ public class VoiceChatService : IDisposable
 
         private void StartOutput()
         {
-            output = new WaveOutEvent { DesiredLatency = 100, DeviceNumber = SelectedOutputDevice };
+            output = new WaveOutEvent { BufferMilliseconds = 50, DeviceNumber = SelectedOutputDevice };
             // The provider holds 260 ms of audio and discards new samples when full, instead of
             // blocking the playback loop.
-            outProvider = new BufferedWaveProvider(new WaveFormat(SampleRate, 16, 1))
+            outProvider = new BufferedWaveProvider(new WaveFormat(SampleRate, 16, 1), TimeSpan.FromMilliseconds(260))
             {
-                BufferDuration = TimeSpan.FromMilliseconds(260),
                 DiscardOnBufferOverflow = true
             };
             output.Init(outProvider);
@@ -537,7 +536,7 @@ public class VoiceChatService : IDisposable
 
             Log($"[UdpLoop] gen={myGen} udp ready, starting decoder");
             var lastSeq = new ConcurrentDictionary<int, ushort>();
-            var decoder = OpusDecoder.Create(SampleRate, 1);
+            var decoder = new OpusDecoder(SampleRate, 1);
             // 1920 samples is 40 ms at 48 kHz, room for any frame up to twice the 20 ms that
             // senders encode.
             var decodeBuf = new short[1920];
