@@ -9,7 +9,7 @@ namespace VoiceChat.Wpf;
 public partial class MainWindow : Window
 {
     private static readonly string[] AvatarChoices =
-        { "🐱", "🐶", "🦊", "🐻", "🐨", "🐯", "🐭", "🐸", "🐙", "🐙", "🐑", "🐔", "👻", "👽", "🤖", "🔥" };
+        { "🐱", "🐶", "🦊", "🐻", "🐨", "🐯", "🐭", "🐸", "🐙", "🐼", "🐑", "🐔", "👻", "👽", "🤖", "🔥" };
 
     private const string NewChannelPlaceholder = "+ Новый канал";
 
@@ -127,6 +127,10 @@ public partial class MainWindow : Window
         // The current channel is set before buttons and tiles are built, since both read it.
         currentChannelId = defaultCh;
 
+        // Channels of an earlier session are dropped, so only the server's current list is shown.
+        ChannelsPanel.Children.Clear();
+        channelButtons.Clear();
+        channelNames.Clear();
         foreach (var ch in chs) AddChannelButton(ch);
         SelectChannelVisual(defaultCh);
         knownPeers.Clear();
@@ -279,8 +283,9 @@ public partial class MainWindow : Window
         if (string.IsNullOrEmpty(name) || name == NewChannelPlaceholder) return;
         await svc.CreateChannelAsync(name);
         NewChannelBox.Text = "";
-        // Calling the focus-lost handler puts the placeholder back after the box has been emptied.
-        NewChannelBox_LostFocus(sender, e);
+        // The placeholder comes back only if the box lost focus during the send. While it keeps
+        // focus, it stays empty for the next name.
+        if (!NewChannelBox.IsFocused) NewChannelBox_LostFocus(sender, e);
     }
 
     private void RebuildParticipants()

@@ -155,6 +155,10 @@ public class VoiceChatService : IDisposable
                 catch (Exception ex) { Log("[SPK] stop/dispose err: " + ex.Message); }
                 try { StartOutput(); Log($"[SPK] switched to device {idx}"); }
                 catch (Exception ex) { Log("[SPK] StartOutput failed: " + ex.Message); }
+                // A new playback loop takes over the new provider; the old one exits on the next
+                // generation check.
+                _ = Task.Factory.StartNew(() => SafeRun("PlaybackLoop", PlaybackLoop),
+                                          TaskCreationOptions.LongRunning).Unwrap();
             }
             catch (Exception ex) { Log("[SPK] SetOutputDevice fatal: " + ex.Message); }
         }
@@ -185,95 +189,106 @@ public class VoiceChatService : IDisposable
             // timeEndPeriod.
             timeBeginPeriod(1);
 
-            tcp = new TcpClient();
-            Status?.Invoke("Подключение...");
-            await tcp.ConnectAsync(host, 5000);
-            Log("[CONNECT] TCP connected");
-
-            var ns = tcp.GetStream();
-            reader = new StreamReader(ns, Encoding.UTF8);
-            writer = new StreamWriter(ns, Encoding.UTF8) { AutoFlush = true };
-
-            var welcome = await reader.ReadLineAsync();
-            Log("[CONNECT] welcome=" + welcome);
-            if (welcome == null) throw new Exception("Сервер не ответил");
-            using var doc = JsonDocument.Parse(welcome);
-            MyId = doc.RootElement.GetProperty("userId").GetInt32();
-            var defaultCh = doc.RootElement.GetProperty("defaultChannelId").GetInt32();
-            MyChannelId = defaultCh;
-
-            var chs = new List<ChannelDto>();
-            foreach (var c in doc.RootElement.GetProperty("channels").EnumerateArray())
-                chs.Add(new ChannelDto(c.GetProperty("id").GetInt32(), c.GetProperty("name").GetString() ?? ""));
-
-            var peers = new List<PeerDto>();
-            foreach (var p in doc.RootElement.GetProperty("peers").EnumerateArray())
-                peers.Add(new PeerDto(p.GetProperty("id").GetInt32(),
-                                      p.GetProperty("nick").GetString() ?? "",
-                                      p.GetProperty("avatar").GetString() ?? "🙂",
-                                      p.GetProperty("channelId").GetInt32()));
-
-            await writer.WriteLineAsync(JsonSerializer.Serialize(new { type = "hello", nick, avatar }));
-
-            // host must be a literal IP address. A host name makes Parse throw here, after TCP is
-            // already connected and hello has been sent.
-            var serverIp = IPAddress.Parse(host);
-
-            IPAddress? outboundLocal = null;
             try
             {
-                // Connecting a datagram socket sends nothing. It only makes the OS pick the route,
-                // which reveals the local address used to reach the server.
-                using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                probe.Connect(serverIp, 5001);
-                outboundLocal = ((IPEndPoint)probe.LocalEndPoint!).Address;
-                Log($"[UDP] OS-resolved outbound local = {outboundLocal}");
-            }
-            catch (Exception ex) { Log("[UDP] probe failed: " + ex.Message); }
+                tcp = new TcpClient();
+                Status?.Invoke("Подключение...");
+                await tcp.ConnectAsync(host, 5000);
+                Log("[CONNECT] TCP connected");
 
-            try
+                var ns = tcp.GetStream();
+                reader = new StreamReader(ns, Encoding.UTF8);
+                writer = new StreamWriter(ns, Encoding.UTF8) { AutoFlush = true };
+
+                var welcome = await reader.ReadLineAsync();
+                Log("[CONNECT] welcome=" + welcome);
+                if (welcome == null) throw new Exception("Сервер не ответил");
+                using var doc = JsonDocument.Parse(welcome);
+                MyId = doc.RootElement.GetProperty("userId").GetInt32();
+                var defaultCh = doc.RootElement.GetProperty("defaultChannelId").GetInt32();
+                MyChannelId = defaultCh;
+
+                var chs = new List<ChannelDto>();
+                foreach (var c in doc.RootElement.GetProperty("channels").EnumerateArray())
+                    chs.Add(new ChannelDto(c.GetProperty("id").GetInt32(), c.GetProperty("name").GetString() ?? ""));
+
+                var peers = new List<PeerDto>();
+                foreach (var p in doc.RootElement.GetProperty("peers").EnumerateArray())
+                    peers.Add(new PeerDto(p.GetProperty("id").GetInt32(),
+                                          p.GetProperty("nick").GetString() ?? "",
+                                          p.GetProperty("avatar").GetString() ?? "🙂",
+                                          p.GetProperty("channelId").GetInt32()));
+
+                await writer.WriteLineAsync(JsonSerializer.Serialize(new { type = "hello", nick, avatar }));
+
+                // host must be a literal IP address. A host name makes Parse throw here, after TCP is
+                // already connected and hello has been sent.
+                var serverIp = IPAddress.Parse(host);
+
+                IPAddress? outboundLocal = null;
+                try
+                {
+                    // Connecting a datagram socket sends nothing. It only makes the OS pick the route,
+                    // which reveals the local address used to reach the server.
+                    using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                    probe.Connect(serverIp, 5001);
+                    outboundLocal = ((IPEndPoint)probe.LocalEndPoint!).Address;
+                    Log($"[UDP] OS-resolved outbound local = {outboundLocal}");
+                }
+                catch (Exception ex) { Log("[UDP] probe failed: " + ex.Message); }
+
+                try
+                {
+                    // Binding to that address with port 0 gets an ephemeral port on the interface that
+                    // faces the server. If binding fails, the socket falls back to any address.
+                    udp = outboundLocal != null
+                        ? new UdpClient(new IPEndPoint(outboundLocal, 0))
+                        : new UdpClient();
+                }
+                catch (Exception ex) { Log("[UDP] bind failed: " + ex.Message + ", using Any"); udp = new UdpClient(); }
+
+                serverEp = new IPEndPoint(serverIp, 5001);
+                var boundLocal = (udp.Client.LocalEndPoint as IPEndPoint)?.Address;
+                Log($"[UDP] bound to local {boundLocal}, target {serverEp}");
+
+                // The bare 4-byte id registers this socket's address and port with the server.
+                // KeepAliveLoop repeats it every 5 s so that any NAT mapping stays open.
+                var reg = BitConverter.GetBytes(MyId);
+                udp.Send(reg, reg.Length, serverEp);
+                Log($"[UDP] registered myId={MyId}");
+
+                try { StartCapture(); Log("[CONNECT] StartCapture OK"); }
+                catch (Exception ex) { Log("[CONNECT] StartCapture FAILED: " + ex.Message); }
+                try { StartOutput(); Log("[CONNECT] StartOutput OK"); }
+                catch (Exception ex) { Log("[CONNECT] StartOutput FAILED: " + ex.Message); }
+                Log($"[CONNECT] state: capture={capture != null} outProvider={outProvider != null} udp={udp != null}");
+
+                cts = new CancellationTokenSource();
+                // running must be true before the loops start. Each one checks it first and would
+                // otherwise exit at once.
+                running = true;
+
+                _ = SafeRun("TcpLoop", TcpLoop);
+                _ = SafeRun("UdpLoop", UdpLoop);
+                // Playback runs on a dedicated long-running thread because it blocks with Sleep and
+                // SpinWait instead of awaiting.
+                _ = Task.Factory.StartNew(() => SafeRun("PlaybackLoop", PlaybackLoop),
+                                          TaskCreationOptions.LongRunning).Unwrap();
+                _ = SafeRun("KeepAliveLoop", KeepAliveLoop);
+
+                // Welcome fires after the loops are running, so handlers may already see other events
+                // arrive from background threads.
+                Welcome?.Invoke(MyId, chs, peers, defaultCh);
+                Status?.Invoke("Подключено");
+            }
+            catch when (!running)
             {
-                // Binding to that address with port 0 gets an ephemeral port on the interface that
-                // faces the server. If binding fails, the socket falls back to any address.
-                udp = outboundLocal != null
-                    ? new UdpClient(new IPEndPoint(outboundLocal, 0))
-                    : new UdpClient();
+                // Disconnect skips its cleanup while running is false, so a connect that fails
+                // before the loops start closes its socket and undoes timeBeginPeriod here.
+                try { tcp?.Close(); } catch { }
+                timeEndPeriod(1);
+                throw;
             }
-            catch (Exception ex) { Log("[UDP] bind failed: " + ex.Message + ", using Any"); udp = new UdpClient(); }
-
-            serverEp = new IPEndPoint(serverIp, 5001);
-            var boundLocal = ((IPEndPoint)udp.Client.LocalEndPoint!).Address;
-            Log($"[UDP] bound to local {boundLocal}, target {serverEp}");
-
-            // The bare 4-byte id registers this socket's address and port with the server.
-            // KeepAliveLoop repeats it every 5 s so that any NAT mapping stays open.
-            var reg = BitConverter.GetBytes(MyId);
-            udp.Send(reg, reg.Length, serverEp);
-            Log($"[UDP] registered myId={MyId}");
-
-            try { StartCapture(); Log("[CONNECT] StartCapture OK"); }
-            catch (Exception ex) { Log("[CONNECT] StartCapture FAILED: " + ex.Message); }
-            try { StartOutput(); Log("[CONNECT] StartOutput OK"); }
-            catch (Exception ex) { Log("[CONNECT] StartOutput FAILED: " + ex.Message); }
-            Log($"[CONNECT] state: capture={capture != null} outProvider={outProvider != null} udp={udp != null}");
-
-            cts = new CancellationTokenSource();
-            // running must be true before the loops start. Each one checks it first and would
-            // otherwise exit at once.
-            running = true;
-
-            _ = SafeRun("TcpLoop", TcpLoop);
-            _ = SafeRun("UdpLoop", UdpLoop);
-            // Playback runs on a dedicated long-running thread because it blocks with Sleep and
-            // SpinWait instead of awaiting.
-            _ = Task.Factory.StartNew(() => SafeRun("PlaybackLoop", PlaybackLoop),
-                                      TaskCreationOptions.LongRunning).Unwrap();
-            _ = SafeRun("KeepAliveLoop", KeepAliveLoop);
-
-            // Welcome fires after the loops are running, so handlers may already see other events
-            // arrive from background threads.
-            Welcome?.Invoke(MyId, chs, peers, defaultCh);
-            Status?.Invoke("Подключено");
         }
 
         /// <summary>
@@ -520,7 +535,9 @@ public class VoiceChatService : IDisposable
             catch { }
             finally
             {
-                Disconnected?.Invoke("Соединение потеряно");
+                // A user's Disconnect has already cleared running and reported itself. A lost
+                // connection releases the session the same way, then reports the loss.
+                if (running) { Disconnect(); Disconnected?.Invoke("Соединение потеряно"); }
             }
         }
 

@@ -174,8 +174,14 @@ public class VoiceChatServiceTests
         using (var lone = new VoiceChatService())
             await Assert.ThrowsAnyAsync<SocketException>(() => lone.ConnectAsync(Host, "Аня", "🦊"));
 
-        var server = new VoiceChatServer();
+        using var server = new VoiceChatServer(); // disposed again below, where the server is lost
         using var a = await Connect("Аня");
+        var left = new ConcurrentQueue<int>();
+        a.PeerLeft += left.Enqueue;
+        var byName = new VoiceChatService(); // a host name fails only after the TCP connect
+        await Assert.ThrowsAnyAsync<FormatException>(() => byName.ConnectAsync("localhost", "Борис", "🐻"));
+        Eventually(() => left.Contains(byName.MyId));
+
         var reasons = new ConcurrentQueue<string>();
         a.Disconnected += reasons.Enqueue;
         server.Dispose();
