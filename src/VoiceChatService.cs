@@ -28,9 +28,9 @@ public class VoiceChatService : IDisposable
         }
 
         [System.Runtime.InteropServices.DllImport("winmm.dll")]
-        private static extern uint timeBeginPeriod(uint u);
+        private static extern uint timeBeginPeriod(uint period);
         [System.Runtime.InteropServices.DllImport("winmm.dll")]
-        private static extern uint timeEndPeriod(uint u);
+        private static extern uint timeEndPeriod(uint period);
 
         // ====== НАСТРОЙКИ ЗВУКА ======
         // Раздельное управление громкостью по задаче (микрофон/динамик).
@@ -63,8 +63,8 @@ public class VoiceChatService : IDisposable
         private readonly ConcurrentDictionary<int, ConcurrentQueue<short[]>> speakers = new();
         private readonly ConcurrentDictionary<int, long> lastRemoteTick = new();
         private readonly ConcurrentDictionary<int, bool> remoteSpeaking = new();
-        private readonly System.Collections.Concurrent.ConcurrentDictionary<int, float> peerVolumes = new();
-        private readonly System.Collections.Concurrent.ConcurrentDictionary<int, bool> peerMuted = new();
+        private readonly ConcurrentDictionary<int, float> peerVolumes = new();
+        private readonly ConcurrentDictionary<int, bool> peerMuted = new();
 
         /// <summary>
         /// The volume is kept between 0 (silent) and 2 (double). Peers without an entry play at
@@ -129,10 +129,10 @@ public class VoiceChatService : IDisposable
                 {
                     if (capture != null) { capture.StopRecording(); capture.Dispose(); capture = null; }
                 }
-                catch (Exception er) { Log("[MIC] stop/dispose err: " + er.Message); }
+                catch (Exception ex) { Log("[MIC] stop/dispose err: " + ex.Message); }
                 // Dropping the encoder lets StartCapture build a fresh one along with the new
                 // device.
-                try { encoder = null; } catch { }
+                encoder = null;
                 try { StartCapture(); Log($"[MIC] switched to device {idx}"); }
                 catch (Exception ex) { Log("[MIC] StartCapture failed: " + ex.Message); }
             }
@@ -358,10 +358,10 @@ public class VoiceChatService : IDisposable
 
                     double sum = 0;
                     for (int i = 0; i < FrameSamples; i++) sum += (double)frame[i] * frame[i];
-                    double frameRms0 = Math.Sqrt(sum / FrameSamples);
+                    double frameRms = Math.Sqrt(sum / FrameSamples);
                     // An RMS above 150 counts as voice. The indicator stays on for 300 ms after
                     // the last such frame, so short pauses do not make it flicker.
-                    bool isSpeakingNow = frameRms0 > 150;
+                    bool isSpeakingNow = frameRms > 150;
                     frameCount++;
                     if (isSpeakingNow) lastSpeakTicks = Environment.TickCount64;
                     bool speaking = (Environment.TickCount64 - lastSpeakTicks) < 300;
@@ -421,8 +421,8 @@ public class VoiceChatService : IDisposable
                     for (int i = 0; i < FrameSamples; i++)
                     {
                         int s = (int)(processedBuf[i] * limGain);
-                        if (s > 32767) s = 32767;
-                        if (s < -32768) s = -32768;
+                        if (s > short.MaxValue) s = short.MaxValue;
+                        if (s < short.MinValue) s = short.MinValue;
                         frame[i] = (short)s;
                     }
 
@@ -571,13 +571,14 @@ public class VoiceChatService : IDisposable
                 }
                 try
                 {
-            // A receive that outlives the 500 ms wait is kept in pendingRecv and awaited again on
-            // the next pass rather than started anew, so no datagram is lost, while the loop still
-            // rechecks running and the generation about twice a second.
-            var recvTask = pendingRecv ??= udp.ReceiveAsync();
-            if (await Task.WhenAny(recvTask, Task.Delay(500)) != recvTask) continue;
-            pendingRecv = null;
-            var r = await recvTask;
+                    // A receive that outlives the 500 ms wait is kept in pendingRecv and awaited
+                    // again on the next pass rather than started anew, so no datagram is lost,
+                    // while the loop still rechecks running and the generation about twice a
+                    // second.
+                    var recvTask = pendingRecv ??= udp.ReceiveAsync();
+                    if (await Task.WhenAny(recvTask, Task.Delay(500)) != recvTask) continue;
+                    pendingRecv = null;
+                    var r = await recvTask;
                     recvTotal++;
                     // Datagrams of 6 bytes or fewer carry no audio: a 6-byte header holds a 4-byte
                     // sender id and a 2-byte sequence. This also filters out 4-byte registration
