@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using ColorConverter = System.Windows.Media.ColorConverter;
 
 namespace VoiceChat.Wpf;
 
@@ -40,11 +39,11 @@ public partial class MainWindow : Window
             var btn = new Button
             {
                 Content = emoji, FontSize = 20, Width = 44, Height = 44, Margin = new Thickness(4),
-                Background = (System.Windows.Media.Brush)FindResource("BgHover"),
-                Foreground = (System.Windows.Media.Brush)FindResource("TextPrimary"),
+                Background = (Brush)FindResource("BgHover"),
+                Foreground = (Brush)FindResource("TextPrimary"),
                 BorderThickness = new Thickness(2),
-                BorderBrush = System.Windows.Media.Brushes.Transparent,
-                Cursor = System.Windows.Input.Cursors.Hand
+                BorderBrush = Brushes.Transparent,
+                Cursor = Cursors.Hand
             };
             btn.Template = MakeCircleButtonTemplate();
             btn.Click += (s, e) =>
@@ -53,15 +52,15 @@ public partial class MainWindow : Window
                 // Clearing every border before highlighting the clicked one keeps exactly one
                 // avatar marked.
                 foreach (var ch in AvatarPicker.Children)
-                    if (ch is Button other) other.BorderBrush = System.Windows.Media.Brushes.Transparent;
-                btn.BorderBrush = (System.Windows.Media.Brush)FindResource("Accent");
+                    if (ch is Button other) other.BorderBrush = Brushes.Transparent;
+                btn.BorderBrush = (Brush)FindResource("Accent");
             };
             AvatarPicker.Children.Add(btn);
         }
         // The first button is highlighted to match the initial selectedAvatar, which is
         // AvatarChoices[0].
         if (AvatarPicker.Children.Count > 0 && AvatarPicker.Children[0] is Button first)
-            first.BorderBrush = (System.Windows.Media.Brush)FindResource("Accent");
+            first.BorderBrush = (Brush)FindResource("Accent");
     }
 
     private ControlTemplate MakeCircleButtonTemplate()
@@ -193,10 +192,10 @@ public partial class MainWindow : Window
         // Speaking events for peers without a tile, such as those in other channels, are ignored.
         if (!peerTiles.TryGetValue(id, out var tile)) return;
         tile.AvatarRing.BorderBrush = speaking
-            ? (System.Windows.Media.Brush)FindResource("Speaking")
-            : System.Windows.Media.Brushes.Transparent;
+            ? (Brush)FindResource("Speaking")
+            : Brushes.Transparent;
         tile.StatusText.Text = speaking ? "говорит" : "";
-        tile.StatusText.Foreground = (System.Windows.Media.Brush)FindResource(speaking ? "Speaking" : "TextMuted");
+        tile.StatusText.Foreground = (Brush)FindResource(speaking ? "Speaking" : "TextMuted");
     }
 
     private void AddChannelButton(ChannelDto ch)
@@ -209,21 +208,21 @@ public partial class MainWindow : Window
         var btn = new Border
         {
             CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 8, 10, 8),
-            Margin = new Thickness(0, 0, 0, 2), Background = System.Windows.Media.Brushes.Transparent,
-            Cursor = System.Windows.Input.Cursors.Hand
+            Margin = new Thickness(0, 0, 0, 2), Background = Brushes.Transparent,
+            Cursor = Cursors.Hand
         };
         var text = new TextBlock
         {
             Text = "#  " + ch.Name, FontSize = 13,
-            Foreground = (System.Windows.Media.Brush)FindResource("TextSecondary")
+            Foreground = (Brush)FindResource("TextSecondary")
         };
         btn.Child = text;
 
         btn.MouseLeftButtonUp += async (s, e) => await JoinChannel(ch.Id);
         // Hover only recolours channels other than the current one, so the selected background
         // from SelectChannelVisual is kept.
-        btn.MouseEnter += (s, e) => { if (currentChannelId != ch.Id) btn.Background = (System.Windows.Media.Brush)FindResource("BgHover"); };
-        btn.MouseLeave += (s, e) => { if (currentChannelId != ch.Id) btn.Background = System.Windows.Media.Brushes.Transparent; };
+        btn.MouseEnter += (s, e) => { if (currentChannelId != ch.Id) btn.Background = (Brush)FindResource("BgHover"); };
+        btn.MouseLeave += (s, e) => { if (currentChannelId != ch.Id) btn.Background = Brushes.Transparent; };
 
         channelButtons[ch.Id] = btn;
         ChannelsPanel.Children.Add(btn);
@@ -235,10 +234,10 @@ public partial class MainWindow : Window
         {
             bool sel = kv.Key == channelId;
             kv.Value.Background = sel
-                ? (System.Windows.Media.Brush)FindResource("BgSelected")
-                : System.Windows.Media.Brushes.Transparent;
+                ? (Brush)FindResource("BgSelected")
+                : Brushes.Transparent;
             if (kv.Value.Child is TextBlock tb)
-                tb.Foreground = (System.Windows.Media.Brush)FindResource(sel ? "TextPrimary" : "TextSecondary");
+                tb.Foreground = (Brush)FindResource(sel ? "TextPrimary" : "TextSecondary");
         }
         if (channelNames.TryGetValue(channelId, out var name)) CurrentChannelText.Text = name;
     }
@@ -262,7 +261,7 @@ public partial class MainWindow : Window
         if (NewChannelBox.Text == NewChannelPlaceholder)
         {
             NewChannelBox.Text = "";
-            NewChannelBox.Foreground = (System.Windows.Media.Brush)FindResource("TextPrimary");
+            NewChannelBox.Foreground = (Brush)FindResource("TextPrimary");
         }
     }
 
@@ -271,7 +270,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(NewChannelBox.Text))
         {
             NewChannelBox.Text = NewChannelPlaceholder;
-            NewChannelBox.Foreground = (System.Windows.Media.Brush)FindResource("TextSecondary");
+            NewChannelBox.Foreground = (Brush)FindResource("TextSecondary");
         }
     }
 
@@ -304,32 +303,32 @@ public partial class MainWindow : Window
         var root = new Border
         {
             Width = 96, Margin = new Thickness(8), Padding = new Thickness(0, 12, 0, 10),
-            Background = (System.Windows.Media.Brush)FindResource("BgCard"),
-            CornerRadius = new CornerRadius(12), Cursor = System.Windows.Input.Cursors.Hand
+            Background = (Brush)FindResource("BgCard"),
+            CornerRadius = new CornerRadius(12), Cursor = Cursors.Hand
         };
 
-        var stack = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+        var stack = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
 
         var avatarRing = new Border
         {
             Width = 60, Height = 60, CornerRadius = new CornerRadius(30),
             BorderThickness = new Thickness(2),
-            BorderBrush = System.Windows.Media.Brushes.Transparent,
-            Background = (System.Windows.Media.Brush)FindResource("BgHover"),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center
+            BorderBrush = Brushes.Transparent,
+            Background = (Brush)FindResource("BgHover"),
+            HorizontalAlignment = HorizontalAlignment.Center
         };
         avatarRing.Child = new TextBlock
         {
             Text = p.Avatar, FontSize = 26,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-            VerticalAlignment = System.Windows.VerticalAlignment.Center
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
         };
 
         var nick = new TextBlock
         {
             Text = p.Nick, FontSize = 12, FontWeight = FontWeights.SemiBold,
-            Foreground = (System.Windows.Media.Brush)FindResource("TextPrimary"),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+            Foreground = (Brush)FindResource("TextPrimary"),
+            HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 8, 0, 2), TextTrimming = TextTrimming.CharacterEllipsis,
             MaxWidth = 84
         };
@@ -337,8 +336,8 @@ public partial class MainWindow : Window
         var status = new TextBlock
         {
             Text = "", FontSize = 10,
-            Foreground = (System.Windows.Media.Brush)FindResource("TextMuted"),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Center
+            Foreground = (Brush)FindResource("TextMuted"),
+            HorizontalAlignment = HorizontalAlignment.Center
         };
 
         stack.Children.Add(avatarRing);
@@ -346,8 +345,8 @@ public partial class MainWindow : Window
         stack.Children.Add(status);
         root.Child = stack;
         root.MouseLeftButtonUp += (s, e) => OpenPeerControl(p.Id, p.Nick, root);
-        root.MouseEnter += (s, e) => root.Background = (System.Windows.Media.Brush)FindResource("BgHover");
-        root.MouseLeave += (s, e) => root.Background = (System.Windows.Media.Brush)FindResource("BgCard");
+        root.MouseEnter += (s, e) => root.Background = (Brush)FindResource("BgHover");
+        root.MouseLeave += (s, e) => root.Background = (Brush)FindResource("BgCard");
 
         peerTiles[p.Id] = new PeerTile { Root = root, AvatarRing = avatarRing, StatusText = status };
         ParticipantsPanel.Children.Add(root);
@@ -403,16 +402,16 @@ public partial class MainWindow : Window
     {
         MicMuteBtn.Content = svc.MicMuted ? "\uE721" : "\uE720";
         MicMuteBtn.Foreground = svc.MicMuted
-            ? (System.Windows.Media.Brush)FindResource("Danger")
-            : (System.Windows.Media.Brush)FindResource("TextSecondary");
+            ? (Brush)FindResource("Danger")
+            : (Brush)FindResource("TextSecondary");
     }
 
     private void UpdateSpkButton()
     {
         SpkMuteBtn.Content = svc.SpeakerMuted ? "\uE74F" : "\uE767";
         SpkMuteBtn.Foreground = svc.SpeakerMuted
-            ? (System.Windows.Media.Brush)FindResource("Danger")
-            : (System.Windows.Media.Brush)FindResource("TextSecondary");
+            ? (Brush)FindResource("Danger")
+            : (Brush)FindResource("TextSecondary");
     }
 
     private void MicDeviceCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -438,24 +437,24 @@ public partial class MainWindow : Window
         var header = new TextBlock { Margin = new Thickness(2, 0, 0, 4) };
         header.Inlines.Add(new System.Windows.Documents.Run($"{avatar} {nick}  ")
         {
-            Foreground = (System.Windows.Media.Brush)FindResource("TextPrimary"),
+            Foreground = (Brush)FindResource("TextPrimary"),
             FontWeight = FontWeights.SemiBold, FontSize = 12
         });
         header.Inlines.Add(new System.Windows.Documents.Run(timeStr)
         {
-            Foreground = (System.Windows.Media.Brush)FindResource("TextMuted"),
+            Foreground = (Brush)FindResource("TextMuted"),
             FontSize = 10
         });
 
         var bubble = new Border
         {
-            Background = (System.Windows.Media.Brush)FindResource("BgCard"),
+            Background = (Brush)FindResource("BgCard"),
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(12, 8, 12, 8)
         };
         bubble.Child = new TextBlock
         {
-            Text = text, Foreground = (System.Windows.Media.Brush)FindResource("TextPrimary"),
+            Text = text, Foreground = (Brush)FindResource("TextPrimary"),
             FontSize = 13, TextWrapping = TextWrapping.Wrap
         };
 
